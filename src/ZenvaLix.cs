@@ -410,47 +410,4 @@ namespace ZenvaLix
             catch (InvalidOperationException) { } // window is gone
         }
     }
-
-    // Nhật ký của trình khởi chạy; quá 2 MB thì đổi tên sang .1.
-    internal static class Log
-    {
-        private static readonly object Gate = new object();
-        private static string file;
-
-        internal static void Init(string dir)
-        {
-            try
-            {
-                Directory.CreateDirectory(dir);
-                file = Path.Combine(dir, "launcher.log");
-                FileInfo fi = new FileInfo(file);
-                // 2 * 1024 * 1024 = 2,097,152 bytes. This is checked only at Init, so one run can
-                // grow the log past it. Only one .1 backup is kept.
-                if (fi.Exists && fi.Length > 2 * 1024 * 1024)
-                {
-                    string bak = file + ".1";
-                    if (File.Exists(bak)) File.Delete(bak);
-                    File.Move(file, bak);
-                }
-            }
-            catch (Exception) { file = null; }
-        }
-
-        internal static void Write(string message)
-        {
-            // Write does nothing before Init, or after Init has failed.
-            if (file == null) return;
-            lock (Gate)
-            {
-                try
-                {
-                    // The lock only covers this process. The process id tells apart lines from
-                    // separate launcher processes.
-                    File.AppendAllText(file, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " ["
-                        + Process.GetCurrentProcess().Id + "] " + message + Environment.NewLine, Encoding.UTF8);
-                }
-                catch (Exception) { }
-            }
-        }
-    }
 }
