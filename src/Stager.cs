@@ -181,7 +181,7 @@ namespace ZenvaLix
             foreach (string file in Directory.EnumerateFiles(curDir, "*", SearchOption.AllDirectories))
             {
                 // e.g. curDir "D:\app\1.2" and file "D:\app\1.2\logs\a.txt" give "logs\a.txt".
-                string rel = file.Substring(curDir.Length).TrimStart('\\');
+                string rel = file.Substring(curDir.Length).Replace('/', '\\').TrimStart('\\');
                 if (known.Contains(rel) || rel.Equals(".tortabex-manifest.xml", StringComparison.OrdinalIgnoreCase)) continue;
                 string dest = Path.Combine(staging, rel);
                 if (File.Exists(dest)) continue;
