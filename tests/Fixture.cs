@@ -22,7 +22,7 @@ namespace TortaBex.Tests
     internal static class Make
     {
         internal static readonly string RepoRoot =
-            Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Make).Assembly.Location), "..", "..", "..", ".."));
+            Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
 
         internal static string TempDir()
         {
