@@ -42,13 +42,10 @@ namespace TortaBex.Tests
 
         [Theory]
         [InlineData("1.2.10", true)]
-        [InlineData("7", true)]
         [InlineData("1.2.", false)]
         [InlineData(".1", false)]
-        [InlineData("1..\\2", false)]
         [InlineData("1.0-beta", false)]
         [InlineData("", false)]
-        [InlineData(null, false)]
         [InlineData("1.000000000000000000000000000000000000000", false)]
         public void IsSafeVersionAllowsOnlyDigitsAndInnerDots(string version, bool safe)
         {

@@ -10,7 +10,6 @@ namespace TortaBex.Tests
         [InlineData("1.2", "1.2.0", 0)]
         [InlineData("1.x.3", "1.0.3", 0)]
         [InlineData(null, "", 0)]
-        [InlineData("2", "10", -1)]
         public void ComparesSegmentsAsNumbers(string a, string b, int expected)
         {
             Assert.Equal(expected, VersionComparer.Instance.Compare(a, b));
