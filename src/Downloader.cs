@@ -113,6 +113,7 @@ namespace ZenvaLix {
                     return m;
                 } catch (WebException ex) {
                     lastError = host + ": " + ex.Message;
+                    if (ex.Response != null) ex.Response.Close();
                 } catch (IOException ex) {
                     lastError = host + ": " + ex.Message;
                 } catch (Exception ex) {
@@ -271,9 +272,10 @@ namespace ZenvaLix {
                 // deleted so the next attempt starts from zero.
                 if (have > 0 && err != null && err.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable) {
                     // The partial file does not fit the server's copy: start over.
-                    ex.Response.Close();
                     TryDelete(s.Part);
                 }
+                // Any error response is closed, so its connection goes back to the pool.
+                if (ex.Response != null) ex.Response.Close();
                 throw;
             }
             using (resp) {

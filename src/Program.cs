@@ -167,8 +167,9 @@ namespace ZenvaLix
             foreach (string a in appArgs)
             {
                 // Each argument is wrapped in quotes so spaces stay inside one argument. Embedded
-                // quotes are removed because they cannot be passed.
-                sb.Append(sb.Length > 0 ? " " : "").Append('"').Append(a.Replace("\"", "")).Append('"');
+                // quotes are removed because they cannot be passed. Trailing backslashes are
+                // doubled so the last one does not escape the closing quote.
+                sb.Append(sb.Length > 0 ? " " : "").Append('"').Append(System.Text.RegularExpressions.Regex.Replace(a.Replace("\"", ""), @"(\\+)\z", "$1$1")).Append('"');
             }
             try
             {
@@ -370,7 +371,9 @@ namespace ZenvaLix
                 string oldFile = paths.LauncherExe + ".old";
                 if (File.Exists(oldFile)) { File.Delete(oldFile); }
                 File.Move(paths.LauncherExe, oldFile);
-                File.Move(newFile, paths.LauncherExe);
+                // A failed second move puts the running exe back, so the next start still finds it.
+                try { File.Move(newFile, paths.LauncherExe); }
+                catch (Exception) { File.Move(oldFile, paths.LauncherExe); throw; }
                 Log.Write("Cap nhat TortaBex.exe len " + m.LauncherVersion);
             }
             catch (Exception ex) { Log.Write("Khong cap nhat duoc TortaBex.exe: " + ex.Message); }
