@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
 using System.Threading;
 
 namespace ZenvaLix {
@@ -85,13 +87,13 @@ namespace ZenvaLix {
             string lastError = null;
             // The host order is taken once, before any request. maxHosts limits how many hosts are
             // asked.
-            foreach (string host in System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(HostsInOrder(), maxHosts))) {
+            foreach (string host in HostsInOrder().Take(maxHosts).ToList()) {
                 try {
                     // One cache-busting query is shared by the manifest and its signature, so both
                     // come from the same fetch round.
                     string cb = "?t=" + DateTime.UtcNow.Ticks;
-                    byte[] bytes = Get(Url(host, "TortaBex.manifest.xml") + cb, timeoutMs, 32 * 1024 * 1024);
-                    byte[] sig = Get(Url(host, "TortaBex.manifest.sig.xml") + cb, timeoutMs, 64 * 1024);
+                    byte[] bytes = Get(Url(host, LauncherPaths.ManifestName) + cb, timeoutMs, 32 * 1024 * 1024);
+                    byte[] sig = Get(Url(host, LauncherPaths.SignatureName) + cb, timeoutMs, 64 * 1024);
                     // The signature is checked before parsing, so Parse only ever sees signed
                     // bytes.
                     if (!Manifest.VerifySignature(bytes, sig)) {
@@ -128,10 +130,10 @@ namespace ZenvaLix {
         private List<Source> Sources(ManifestFile f, string dest) {
             // Vendored files with an official mirror try that right after our own
             // packed copy from the first host.
-            List<Source> src = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(HostsInOrder(), h => new Source {
+            List<Source> src = HostsInOrder().Select(h => new Source {
                 Key = h,
                 Url = Url(h, "files/" + f.Hash + ".deploy"), Gzip = true,
-                Part = dest + ".gz.part", Total = f.Packed, Hash = f.Hash, Size = f.Size }));
+                Part = dest + ".gz.part", Total = f.Packed, Hash = f.Hash, Size = f.Size }).ToList();
             if (f.HasAlt) {
                 Uri u = new Uri(f.AltUrl);
                 // Math.Min covers an empty host list: the official file then becomes the only
@@ -186,15 +188,14 @@ namespace ZenvaLix {
                     // A source that made progress is tried first on the next pass, ahead of the
                     // usual order.
                     foreach (Source s in working == null ? candidates :
-                        System.Linq.Enumerable.ToList(System.Linq.Enumerable.Concat(new[] { working }, System.Linq.Enumerable.Where(candidates, x => !ReferenceEquals(x, working))))) {
+                        new[] { working }.Concat(candidates.Where(x => !ReferenceEquals(x, working))).ToList()) {
                         ct.ThrowIfCancellationRequested();
                         long have = FileLength(s.Part);
                         if (have < s.Total) {
-                            Source cur = s;
                             try {
                                 // Any failure other than cancellation ends only this attempt. What
                                 // was written is measured just below.
-                                FetchRange(s, have, ct, delegate(long len) { report(cur, len); });
+                                FetchRange(s, have, ct, delegate(long len) { report(s, len); });
                             } catch (OperationCanceledException) {
                                 throw;
                             } catch (Exception ex) {
@@ -313,7 +314,7 @@ namespace ZenvaLix {
                 long size = 0;
                 using (FileStream inFs = new FileStream(s.Part, FileMode.Open, FileAccess.Read, FileShare.Read, 65536))
                 using (Stream src = s.Gzip ? (Stream)new GZipStream(inFs, CompressionMode.Decompress) : inFs)
-                using (System.Security.Cryptography.SHA256 sha = System.Security.Cryptography.SHA256.Create())
+                using (SHA256 sha = SHA256.Create())
                 using (FileStream outFs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None, 65536)) {
                     byte[] buf = new byte[65536];
                     int n;
@@ -354,10 +355,10 @@ namespace ZenvaLix {
                 Uri u = new Uri(f.AltUrl);
                 keys.Add(u.Scheme + "://" + u.Host);
             }
-            List<KeyValuePair<string, string>> relevant = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(errors,
-                e => System.Linq.Enumerable.Contains(keys, e.Key, StringComparer.OrdinalIgnoreCase)));
-            if (relevant.Count == 0) relevant = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(errors, 2));
-            string detail = string.Join("; ", System.Linq.Enumerable.Select(relevant, e => new Uri(e.Key).Host + ": " + e.Value));
+            List<KeyValuePair<string, string>> relevant = errors.Where(
+                e => keys.Contains(e.Key, StringComparer.OrdinalIgnoreCase)).ToList();
+            if (relevant.Count == 0) relevant = errors.Take(2).ToList();
+            string detail = string.Join("; ", relevant.Select(e => new Uri(e.Key).Host + ": " + e.Value));
             return "Không tải được " + Path.GetFileName(f.Path) + " (mạng chậm hoặc bị ngắt). Phần đã tải được giữ lại, hãy chạy lại để tải tiếp." + (detail == "" ? "" : "\r\nChi tiết: " + detail);
         }
 
@@ -366,7 +367,7 @@ namespace ZenvaLix {
         internal void DownloadMany(IList<KeyValuePair<ManifestFile, string>> jobs, int workers, CancellationToken ct) {
             if (jobs.Count == 0) return;
             // Largest files are queued first, so the longest transfers do not start last.
-            Queue<KeyValuePair<ManifestFile, string>> queue = new Queue<KeyValuePair<ManifestFile, string>>(System.Linq.Enumerable.OrderByDescending(jobs, j => j.Key.Size));
+            Queue<KeyValuePair<ManifestFile, string>> queue = new Queue<KeyValuePair<ManifestFile, string>>(jobs.OrderByDescending(j => j.Key.Size));
             object gate = new object();
             Exception failure = null;
             List<Thread> threads = new List<Thread>();
