@@ -144,7 +144,7 @@ namespace ZenvaLix {
                     case "launcher": {
                         // The launcher's path is fixed here, and any "p" attribute on it is
                         // ignored.
-                        m.Launcher = ReadFile(el, "TortaBex.exe");
+                        m.Launcher = ReadFile(el, LauncherPaths.LauncherFileName);
                         m.LauncherVersion = el.GetAttribute("version");
                         break;
                     }
@@ -249,7 +249,7 @@ namespace ZenvaLix {
         // The local manifest record of a version already on disk, if any.
         internal static Manifest TryLoadLocal(string versionDir) {
             try {
-                string p = System.IO.Path.Combine(versionDir, ".tortabex-manifest.xml");
+                string p = Path.Combine(versionDir, LauncherPaths.LocalManifestName);
                 // Any read or parse failure is logged and returns null, the same as "no local
                 // record".
                 return File.Exists(p) ? Parse(File.ReadAllBytes(p)) : null;

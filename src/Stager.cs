@@ -33,7 +33,7 @@ namespace ZenvaLix
         {
             string finalDir = paths.VersionDir(m.Version);
             // The manifest copy is written last, so its presence marks a finished version.
-            if (File.Exists(Path.Combine(finalDir, ".tortabex-manifest.xml"))) return; // da cai xong
+            if (File.Exists(Path.Combine(finalDir, LauncherPaths.LocalManifestName))) return; // da cai xong
 
             string staging = finalDir + ".staging";
             // A staging folder left by an interrupted run is reused. Files already there are
@@ -115,7 +115,7 @@ namespace ZenvaLix
 
             // Written after every file is in place; this is what the check at the start of Stage
             // looks for.
-            File.WriteAllBytes(Path.Combine(staging, ".tortabex-manifest.xml"), m.RawBytes);
+            File.WriteAllBytes(Path.Combine(staging, LauncherPaths.LocalManifestName), m.RawBytes);
 
             // Rename nguyen tu.
             if (Directory.Exists(finalDir)) Directory.Delete(finalDir, true);
@@ -182,7 +182,7 @@ namespace ZenvaLix
             {
                 // e.g. curDir "D:\app\1.2" and file "D:\app\1.2\logs\a.txt" give "logs\a.txt".
                 string rel = file.Substring(curDir.Length).Replace('/', '\\').TrimStart('\\');
-                if (known.Contains(rel) || rel.Equals(".tortabex-manifest.xml", StringComparison.OrdinalIgnoreCase)) continue;
+                if (known.Contains(rel) || rel.Equals(LauncherPaths.LocalManifestName, StringComparison.OrdinalIgnoreCase)) continue;
                 string dest = Path.Combine(staging, rel);
                 if (File.Exists(dest)) continue;
                 try { CopyFile(file, dest); copied++; }

@@ -122,8 +122,8 @@ namespace ZenvaLix
 
                 // The elevated process re-verifies the signature from these copies. These names
                 // must match those read in RunElevated.
-                File.WriteAllBytes(Path.Combine(dir, "TortaBex.manifest.xml"), m.RawBytes);
-                File.WriteAllBytes(Path.Combine(dir, "TortaBex.manifest.sig.xml"), m.SignatureBytes);
+                File.WriteAllBytes(Path.Combine(dir, LauncherPaths.ManifestName), m.RawBytes);
+                File.WriteAllBytes(Path.Combine(dir, LauncherPaths.SignatureName), m.SignatureBytes);
                 // The elevated side installs only the ids listed here, comma-separated.
                 File.WriteAllText(Path.Combine(dir, "ids.txt"),
                     string.Join(",", missing.Select(p => p.Id).ToArray()));
@@ -168,8 +168,8 @@ namespace ZenvaLix
         {
             try
             {
-                byte[] manifestBytes = File.ReadAllBytes(Path.Combine(dir, "TortaBex.manifest.xml"));
-                byte[] sigBytes = File.ReadAllBytes(Path.Combine(dir, "TortaBex.manifest.sig.xml"));
+                byte[] manifestBytes = File.ReadAllBytes(Path.Combine(dir, LauncherPaths.ManifestName));
+                byte[] sigBytes = File.ReadAllBytes(Path.Combine(dir, LauncherPaths.SignatureName));
                 // The signature is checked before parsing, so unsigned content is never parsed.
                 if (!Manifest.VerifySignature(manifestBytes, sigBytes))
                 {
