@@ -54,9 +54,9 @@ namespace ZenvaLix
                     var total = missing.Sum(p => p.Blob.Size);
                     form.TrackBytes(() => dl.Done, total);
                     string perr;
-                    bool netFxOk = Prerequisites.Install(paths, m, missing, dl, ct, form.SetStatus, out perr);
+                    bool prereqsOk = Prerequisites.Install(paths, m, missing, dl, ct, form.SetStatus, out perr);
                     form.StopTracking();
-                    if (!netFxOk)
+                    if (!prereqsOk)
                     {
                         // .NET 4.8 là BẮT BUỘC — thiếu thì TortaBex.exe không chạy được.
                         bool netFxMissing = missing.Any(p => p.Id == "netfx48" && !Prerequisites.IsInstalled("netfx48"));
@@ -125,8 +125,7 @@ namespace ZenvaLix
                 {
                     // Exe của launcher có thể đang chạy ngầm (file đã khóa, không xóa được) —
                     // nhưng Windows vẫn cho đổi tên, nên tạm đổi tên đi rồi chép bản mới lên.
-                    const string oldSuffix = ".old";
-                    string bak = paths.LauncherExe + oldSuffix;
+                    string bak = paths.LauncherExe + ".old";
                     try { if (File.Exists(bak)) File.Delete(bak); } catch { }
                     File.Move(paths.LauncherExe, bak);
                 }

@@ -105,7 +105,7 @@ namespace ZenvaLix
             // The server check is skipped when an update is already forced or the app is open. A
             // failed check counts as "not newer".
             bool newer = !updateNow && !required && !Stager.AppRunning(paths) && NewerOnServer(paths);
-            if (updateNow | required | newer) { ForegroundUpdate(paths, required, updateNow); }
+            if (updateNow || required || newer) { ForegroundUpdate(paths, required, updateNow); }
 
             // The app is started before the background update, so the download never delays
             // opening.
@@ -338,7 +338,7 @@ namespace ZenvaLix
                     }
                     // A manual check that changed nothing tells the user they already have the
                     // latest version.
-                    if (error == null & manual && string.Equals(before, paths.CurrentVersion, StringComparison.OrdinalIgnoreCase))
+                    if (error == null && manual && string.Equals(before, paths.CurrentVersion, StringComparison.OrdinalIgnoreCase))
                     {
                         MessageBox.Show("Bạn đang dùng phiên bản mới nhất (" + paths.CurrentVersion + ").", "TortaBex", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                         return;

@@ -405,7 +405,7 @@ namespace ZenvaLix
             try
             {
                 // BeginInvoke does not wait, so the worker keeps going before the label changes.
-                if (InvokeRequired) BeginInvoke((Delegate)a); else a();
+                if (InvokeRequired) BeginInvoke(a); else a();
             }
             catch (InvalidOperationException) { } // window is gone
         }
